@@ -88,7 +88,7 @@ public class Program
         var httpClient = new HttpClient();
         try
         {
-            var bytes = httpClient.GetByteArrayAsync(myUri).Result;
+            var bytes = httpClient.GetByteArrayAsync(myUri).GetAwaiter().GetResult();
             var localFile = Path.Combine(_settings.PathToDownload, version + _settings.ArchiveFormat);
             File.WriteAllBytes(localFile, bytes);
             Logger.Log.Info("Done");
@@ -110,7 +110,7 @@ public class Program
         {
             var myUri2 = new Uri(myUri, _settings.VersionTxtName);
             var httpClient = new HttpClient();
-            var bytes = httpClient.GetByteArrayAsync(myUri2).Result;
+            var bytes = httpClient.GetByteArrayAsync(myUri2).GetAwaiter().GetResult();
             var str = Encoding.UTF8.GetString(bytes).Replace("\n", "");
             Logger.Log.Info("Current Version on Remote Server " + str);
             return str;
@@ -163,6 +163,7 @@ public class Program
             foldersName.Add(new DirectoryInfo(directoryName).Name);
         }
 
+        foldersName.Sort(StringComparer.Ordinal);
         return foldersName;
     }
 
@@ -243,6 +244,7 @@ public class Program
     public void ClearOld()
     {
         string[] dirs = Directory.GetDirectories(_settings.PathToInstall);
+        Array.Sort(dirs, StringComparer.Ordinal);
         if (dirs.Length > _settings.VersionsCount)
         {
             for (int i = 0; i < dirs.Length - _settings.VersionsCount; i++)

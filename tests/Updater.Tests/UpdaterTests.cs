@@ -106,6 +106,32 @@ public class UpdaterTests : IDisposable
         Assert.Contains(message, reader.ReadToEnd());
     }
 
+    [Fact]
+    public void RunGoesOnToItsLaterStepsWhenTheServerIsDown()
+    {
+        foreach (var version in new[] { "1.0.0", "1.0.1", "1.0.2", "1.0.3" }) Directory.CreateDirectory("install/" + version);
+        WriteSettings($"http://127.0.0.1:{FreePort()}/ControlService/");
+
+        new Program().Init();
+
+        Assert.False(Directory.Exists("install/1.0.0"));
+        Assert.Equal(3, Directory.GetDirectories("install").Length);
+        WaitForRule();
+    }
+
+    [Fact]
+    public void NewestAndOldestVersionsGoByName()
+    {
+        foreach (var version in new[] { "1.0.2", "0.9.0", "1.0.3", "1.0.0", "1.0.1" }) Directory.CreateDirectory("install/" + version);
+        WriteSettings("http://127.0.0.1/ControlService/");
+        var program = new Program();
+
+        Assert.Equal("1.0.3", program.GetLastInstalledVersion());
+        program.ClearOld();
+
+        Assert.Equal(["1.0.1", "1.0.2", "1.0.3"], program.GetFolersNames("install"));
+    }
+
     private static void WriteSettings(string url, string more = "") =>
         File.WriteAllText("settings.json",
             $$"""{ "Url": "{{url}}", "PathToDownload": "downloads", "PathToInstall": "install"{{more}} }""");
