@@ -77,6 +77,6 @@ public class Log
 
     public static void Warn(string msg)
     {
-        Instance.log.Information(msg);
+        Instance.log.Warning(msg);
     }
 }

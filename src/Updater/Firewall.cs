@@ -8,7 +8,7 @@ public class Firewall
     {
         var settings = SettingsService.Get();
         if (IsOpen(port)) return;
-        var proc = new Process();
+        using var proc = new Process();
         proc.StartInfo.FileName = "netsh.exe";
         proc.StartInfo.Arguments =
             $"advfirewall firewall add rule name={port} " +
@@ -16,12 +16,14 @@ public class Firewall
         proc.StartInfo.UseShellExecute = false;
         proc.StartInfo.RedirectStandardOutput = true;
         proc.Start();
+        proc.StandardOutput.ReadToEnd();
+        proc.WaitForExit();
         await Task.Delay(settings.PortCheckDelay);
     }
 
     private static bool IsOpen(int port)
     {
-        var proc = new Process();
+        using var proc = new Process();
         proc.StartInfo.FileName = "netsh.exe";
         proc.StartInfo.Arguments =
             $"firewall show state";
@@ -30,6 +32,7 @@ public class Firewall
         proc.Start();
         var sr = proc.StandardOutput;
         var res = sr.ReadToEnd();
+        proc.WaitForExit();
         if (res.Contains($"{port}  "))
         {
             Logger.Log.Info("Port is opened");

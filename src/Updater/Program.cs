@@ -85,7 +85,7 @@ public class Program
         Logger.Log.Info("Downloading " + version);
         var myUri = new Uri(Url);
         Logger.Log.Info(Url);
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         try
         {
             var bytes = httpClient.GetByteArrayAsync(myUri).GetAwaiter().GetResult();
@@ -109,9 +109,9 @@ public class Program
         try
         {
             var myUri2 = new Uri(myUri, _settings.VersionTxtName);
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var bytes = httpClient.GetByteArrayAsync(myUri2).GetAwaiter().GetResult();
-            var str = Encoding.UTF8.GetString(bytes).Replace("\n", "");
+            var str = Encoding.UTF8.GetString(bytes).Trim();
             Logger.Log.Info("Current Version on Remote Server " + str);
             return str;
         }
@@ -163,7 +163,7 @@ public class Program
             foldersName.Add(new DirectoryInfo(directoryName).Name);
         }
 
-        foldersName.Sort(StringComparer.Ordinal);
+        foldersName.Sort(CompareVersions);
         return foldersName;
     }
 
@@ -191,9 +191,9 @@ public class Program
     {
         if (!File.Exists(downPath)) return;
 
+        var extractPath = Path.Combine(_settings.PathToInstall, filename.Remove(filename.Length - 4));
         try
         {
-            var extractPath = Path.Combine(_settings.PathToInstall, filename.Remove(filename.Length - 4));
             ZipFile.ExtractToDirectory(downPath, extractPath, true);
             Logger.Log.Info("Unzipping Done");
             Logger.Log.Info(filename + " unzipped to " + extractPath);
@@ -202,6 +202,7 @@ public class Program
         catch (Exception e)
         {
             Logger.Log.Error(e, "Unzipping Error");
+            if (Directory.Exists(extractPath)) Directory.Delete(extractPath, true);
         }
     }
 
@@ -223,6 +224,7 @@ public class Program
         catch (Exception ex)
         {
             Logger.Log.Error(ex);
+            throw;
         }
     }
 
@@ -244,7 +246,7 @@ public class Program
     public void ClearOld()
     {
         string[] dirs = Directory.GetDirectories(_settings.PathToInstall);
-        Array.Sort(dirs, StringComparer.Ordinal);
+        Array.Sort(dirs, CompareVersions);
         if (dirs.Length > _settings.VersionsCount)
         {
             for (int i = 0; i < dirs.Length - _settings.VersionsCount; i++)
@@ -252,6 +254,15 @@ public class Program
                 Directory.Delete(dirs[i], true);
             }
         }
+    }
+
+    // Installed versions in version order (1.9.0 before 1.10.0), by folder name; other names come first.
+    private static int CompareVersions(string a, string b)
+    {
+        Version.TryParse(Path.GetFileName(a), out var versionA);
+        Version.TryParse(Path.GetFileName(b), out var versionB);
+        var res = Comparer<Version?>.Default.Compare(versionA, versionB);
+        return res != 0 ? res : string.CompareOrdinal(a, b);
     }
 
     public void RunLatestVersion()

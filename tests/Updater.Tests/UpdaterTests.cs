@@ -14,6 +14,7 @@ public class UpdaterTests : IDisposable
     private readonly string _previous = Directory.GetCurrentDirectory();
     private readonly string _folder = Directory.CreateTempSubdirectory("updater-test-").FullName;
     private HttpListener? _server;
+    private readonly Dictionary<string, byte[]> _files = new();
 
     public UpdaterTests()
     {
@@ -43,6 +44,19 @@ public class UpdaterTests : IDisposable
         Assert.False(Directory.Exists("install/1.0.0"));
         Assert.Empty(Directory.GetFiles("downloads"));
         WaitForRule();
+    }
+
+    [Fact]
+    public void ArchiveThatFailsToUnzipLeavesTheVersionUninstalled()
+    {
+        WriteSettings(Serve("2.0.0", "2.0.0"));
+        var archive = _files["2.0.0.zip"];
+        // The entry's data starts with a deflate block of a type that does not exist: unzipping stops halfway.
+        archive[Encoding.ASCII.GetString(archive).IndexOf("ControlService.exe") + "ControlService.exe".Length] = 0xFF;
+
+        new Program().Init();
+
+        Assert.False(Directory.Exists("install/2.0.0"));
     }
 
     [Fact]
@@ -107,7 +121,7 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void RunGoesOnToItsLaterStepsWhenTheServerIsDown()
+    public void RunGoesOnToItsLaterStepsWhenTheServerIsDownOrLacksTheArchive()
     {
         foreach (var version in new[] { "1.0.0", "1.0.1", "1.0.2", "1.0.3" }) Directory.CreateDirectory("install/" + version);
         WriteSettings($"http://127.0.0.1:{FreePort()}/ControlService/");
@@ -117,19 +131,28 @@ public class UpdaterTests : IDisposable
         Assert.False(Directory.Exists("install/1.0.0"));
         Assert.Equal(3, Directory.GetDirectories("install").Length);
         WaitForRule();
+
+        Directory.CreateDirectory("install/1.0.4");
+        File.Delete("firewall-rules.txt");
+        WriteSettings(Serve("2.0.0"));
+
+        new Program().Init();
+
+        Assert.False(Directory.Exists("install/1.0.1"));
+        WaitForRule();
     }
 
     [Fact]
-    public void NewestAndOldestVersionsGoByName()
+    public void NewestAndOldestVersionsGoByVersion()
     {
-        foreach (var version in new[] { "1.0.2", "0.9.0", "1.0.3", "1.0.0", "1.0.1" }) Directory.CreateDirectory("install/" + version);
+        foreach (var version in new[] { "1.10.0", "0.9.0", "1.9.0", "1.0.0", "1.2.0" }) Directory.CreateDirectory("install/" + version);
         WriteSettings("http://127.0.0.1/ControlService/");
         var program = new Program();
 
-        Assert.Equal("1.0.3", program.GetLastInstalledVersion());
+        Assert.Equal("1.10.0", program.GetLastInstalledVersion());
         program.ClearOld();
 
-        Assert.Equal(["1.0.1", "1.0.2", "1.0.3"], program.GetFolersNames("install"));
+        Assert.Equal(["1.2.0", "1.9.0", "1.10.0"], program.GetFolersNames("install"));
     }
 
     private static void WriteSettings(string url, string more = "") =>
@@ -155,17 +178,18 @@ public class UpdaterTests : IDisposable
         return port;
     }
 
-    // A stand-in update server: currentversion.txt and, for each version, a zip holding ControlService.exe.
+    // A stand-in update server: currentversion.txt, written as on Windows, and for each version a zip
+    // holding ControlService.exe.
     private string Serve(string current, params string[] versions)
     {
-        var files = new Dictionary<string, byte[]> { ["currentversion.txt"] = Encoding.UTF8.GetBytes(current + "\n") };
+        _files["currentversion.txt"] = Encoding.UTF8.GetBytes(current + "\r\n");
         foreach (var version in versions)
         {
             var stream = new MemoryStream();
             using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
             using (var writer = new StreamWriter(archive.CreateEntry("ControlService.exe").Open()))
                 writer.Write(version);
-            files[version + ".zip"] = stream.ToArray();
+            _files[version + ".zip"] = stream.ToArray();
         }
 
         var url = $"http://127.0.0.1:{FreePort()}/ControlService/";
@@ -177,7 +201,7 @@ public class UpdaterTests : IDisposable
             while (server.IsListening)
             {
                 var context = await server.GetContextAsync();
-                if (files.TryGetValue(context.Request.Url!.Segments[^1], out var body))
+                if (_files.TryGetValue(context.Request.Url!.Segments[^1], out var body))
                     context.Response.OutputStream.Write(body);
                 else
                     context.Response.StatusCode = 404;
