@@ -124,7 +124,7 @@ public class Program
 
     public string? GetLastInstalledVersion()
     {
-        var directoryNames = GetFolersNames(_settings.PathToInstall);
+        var directoryNames = GetFolderNames(_settings.PathToInstall);
         try
         {
             var res = directoryNames.Last();
@@ -141,7 +141,7 @@ public class Program
 
     public bool IsInstalled(string version)
     {
-        var folders = GetFolersNames(_settings.PathToInstall);
+        var folders = GetFolderNames(_settings.PathToInstall);
         if (folders.Contains(version))
         {
             Logger.Log.Info(version + " is installed");
@@ -154,17 +154,17 @@ public class Program
         }
     }
 
-    public List<string> GetFolersNames(string path)
+    public List<string> GetFolderNames(string path)
     {
         var directoryNames = Directory.GetDirectories(path);
-        var foldersName = new List<string>();
+        var folderNames = new List<string>();
         foreach (var directoryName in directoryNames)
         {
-            foldersName.Add(new DirectoryInfo(directoryName).Name);
+            folderNames.Add(new DirectoryInfo(directoryName).Name);
         }
 
-        foldersName.Sort(CompareVersions);
-        return foldersName;
+        folderNames.Sort(CompareVersions);
+        return folderNames;
     }
 
     public void CheckUpdates()

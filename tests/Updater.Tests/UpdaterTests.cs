@@ -152,7 +152,7 @@ public class UpdaterTests : IDisposable
         Assert.Equal("1.10.0", program.GetLastInstalledVersion());
         program.ClearOld();
 
-        Assert.Equal(["1.2.0", "1.9.0", "1.10.0"], program.GetFolersNames("install"));
+        Assert.Equal(["1.2.0", "1.9.0", "1.10.0"], program.GetFolderNames("install"));
     }
 
     private static void WriteSettings(string url, string more = "") =>
