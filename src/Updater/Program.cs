@@ -81,14 +81,14 @@ public class Program
     {
         version = version.Replace("\n", "").Replace(" ", "");
 
-        var Url = _settings.Url + version + _settings.ArchiveFormat;
+        var url = _settings.Url + version + _settings.ArchiveFormat;
         Logger.Log.Info("Downloading " + version);
-        var myUri = new Uri(Url);
-        Logger.Log.Info(Url);
+        var uri = new Uri(url);
+        Logger.Log.Info(url);
         using var httpClient = new HttpClient();
         try
         {
-            var bytes = httpClient.GetByteArrayAsync(myUri).GetAwaiter().GetResult();
+            var bytes = httpClient.GetByteArrayAsync(uri).GetAwaiter().GetResult();
             var localFile = Path.Combine(_settings.PathToDownload, version + _settings.ArchiveFormat);
             File.WriteAllBytes(localFile, bytes);
             Logger.Log.Info("Done");
@@ -96,7 +96,7 @@ public class Program
         }
         catch (HttpRequestException httpRequestException)
         {
-            Logger.Log.Info(myUri.ToString());
+            Logger.Log.Info(uri.ToString());
             Logger.Log.Info("\nException Caught!");
             Logger.Log.Error(httpRequestException);
         }
@@ -104,13 +104,13 @@ public class Program
 
     public string? CheckNewVersion()
     {
-        var myUri = new Uri(_settings.Url);
+        var baseUri = new Uri(_settings.Url);
 
         try
         {
-            var myUri2 = new Uri(myUri, _settings.VersionTxtName);
+            var versionUri = new Uri(baseUri, _settings.VersionTxtName);
             using var httpClient = new HttpClient();
-            var bytes = httpClient.GetByteArrayAsync(myUri2).GetAwaiter().GetResult();
+            var bytes = httpClient.GetByteArrayAsync(versionUri).GetAwaiter().GetResult();
             var str = Encoding.UTF8.GetString(bytes).Trim();
             Logger.Log.Info("Current Version on Remote Server " + str);
             return str;
@@ -273,11 +273,11 @@ public class Program
 
     private static void Main()
     {
-        var pr = new Program();
+        var program = new Program();
 
         try
         {
-            pr.Init();
+            program.Init();
         }
         catch (Exception e)
         {
