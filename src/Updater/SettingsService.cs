@@ -32,13 +32,13 @@ namespace Updater
             if (!File.Exists("settings.json"))
             {
                 var jsonString = JsonConvert.SerializeObject(settings, Formatting.Indented);
-                using var prod = new StreamWriter(Path.Combine("settings.json"));
-                prod.WriteLine(jsonString);
+                using var writer = new StreamWriter("settings.json");
+                writer.WriteLine(jsonString);
             }
             else
             {
-                using var r = new StreamReader("settings.json");
-                var jsonString = r.ReadToEnd();
+                using var reader = new StreamReader("settings.json");
+                var jsonString = reader.ReadToEnd();
                 settings = JsonConvert.DeserializeObject<Settings>(jsonString);
             }
 
