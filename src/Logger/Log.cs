@@ -47,7 +47,7 @@ public class Log
                 LogEventLevel.Verbose,
                 "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",
                 theme: AnsiConsoleTheme.Code)
-            .WriteTo.File(Path.Combine(Log.GetPathToTalmetiaFolder, "log-updater-" + DateTime.Now.ToString("yyyy.MM.dd") + ".txt"),
+            .WriteTo.File(Path.Combine(GetPathToTalmetiaFolder, "log-updater-" + DateTime.Now.ToString("yyyy.MM.dd") + ".txt"),
                 LogEventLevel.Verbose,
                 "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 fileSizeLimitBytes: 1073741824L,

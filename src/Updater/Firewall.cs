@@ -26,12 +26,11 @@ public class Firewall
         using var proc = new Process();
         proc.StartInfo.FileName = "netsh.exe";
         proc.StartInfo.Arguments =
-            $"firewall show state";
+            "firewall show state";
         proc.StartInfo.UseShellExecute = false;
         proc.StartInfo.RedirectStandardOutput = true;
         proc.Start();
-        var sr = proc.StandardOutput;
-        var res = sr.ReadToEnd();
+        var res = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
         if (res.Contains($"{port}  "))
         {
